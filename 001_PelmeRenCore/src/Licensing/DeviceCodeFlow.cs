@@ -12,6 +12,12 @@ public sealed record DeviceCodeInfo(
     int ExpiresInSeconds,
     int IntervalSeconds);
 
+/// <summary>The Store's proof of purchase pair, handed to the Store to get Pro's sign-in handle.</summary>
+public sealed record StoreTicket(string ServiceTicket, string PublisherUserId);
+
+/// <summary>One plan of the catalogue; StoreProductId is null where the plan is not sold in the Store.</summary>
+public sealed record CataloguePlan(string Key, string Name, string? StoreProductId);
+
 /// <summary>
 /// Signal from a license call: a fresh grant, a device-flow <c>pending</c> the
 /// client must keep polling, or a failure <c>ErrorCode</c>.
@@ -222,7 +228,7 @@ public sealed class LicenseApiClient : ILicenseApi, IDisposable
             // The error code prefers the body's "error", then its "status", then the numeric
             // status; for example an unparseable 403 body gives "403".
             return new LicenseApiResult(
-                LicenseApiOutcome.Rejected,
+                LicenseApiOutcome.Refused,
                 ErrorCode: dto?.Error ?? dto?.Status ?? code.ToString());
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)

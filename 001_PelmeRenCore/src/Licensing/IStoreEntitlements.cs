@@ -21,3 +21,6 @@ public interface IStoreEntitlements
     /// <summary>The first-time buy. Not how Pro arrives - see GetCollectionsIdAsync.</summary>
     Task<StorePurchaseOutcome> PurchaseAsync(string storeId, CancellationToken ct);
 }
+
+/// <summary>One Store product: the id that PurchaseAsync takes and the price shown for this region.</summary>
+public sealed record StoreOffer(string StoreId, string Price);

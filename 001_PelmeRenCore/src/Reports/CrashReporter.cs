@@ -155,9 +155,9 @@ public sealed class CrashReporter
             var outcome = await api.SendCrashAsync(json, ct);
             if (outcome == ReportOutcome.Unreachable) { offline = true; break; } // retry next run
             // Any outcome other than Unreachable removes the file, including rejections, so only
-            // Ok counts toward the return value.
+            // Sent counts toward the return value.
             TryDelete(file);
-            if (outcome == ReportOutcome.Ok) sent++;
+            if (outcome == ReportOutcome.Sent) sent++;
         }
         // Files beyond the per-run limit are dropped after a reachable pass, so at most
         // MaxSendsPerRun are ever sent per run.

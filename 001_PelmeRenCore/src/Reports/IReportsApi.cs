@@ -19,6 +19,9 @@ public enum ReportOutcome
     Unreachable
 }
 
+/// <summary>What the user wrote, and the app version it was written in.</summary>
+public sealed record FeedbackPayload(string Message, string AppVersion);
+
 /// <summary>
 /// Only feedback returns an id besides the outcome. The config read has no ReportOutcome: an
 /// unreachable server shows as null, so null must not be read as disabled.

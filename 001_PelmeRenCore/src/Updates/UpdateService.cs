@@ -116,7 +116,7 @@ public sealed class UpdateService : IDisposable
         {
             // Available and Ready are kept while checking, so a background check does not hide an
             // update the user can already act on.
-            if (current.State is not (UpdateState.Available or UpdateState.Ready))
+            if (current.State is not (UpdateState.UpdateAvailable or UpdateState.Ready))
             {
                 Set(current with { State = UpdateState.Checking, Error = null });
             }
@@ -144,7 +144,7 @@ public sealed class UpdateService : IDisposable
                 // An installer left from an earlier run is reused only if its hash still matches;
                 // otherwise the release is offered for download again.
                 var ready = File.Exists(InstallerPath(release)) && await HashMatchesAsync(InstallerPath(release), release.Sha256, ct);
-                Set(new UpdateStatus(ready ? UpdateState.Ready : UpdateState.Available,
+                Set(new UpdateStatus(ready ? UpdateState.Ready : UpdateState.UpdateAvailable,
                     Status.CurrentVersion, release, ready ? 100 : 0, null, checkedAt));
             }
             else
@@ -359,7 +359,7 @@ public sealed class UpdateService : IDisposable
             // A cancelled download goes back to Available, not Failed, so the user can simply
             // start it again.
             TryDelete(part);
-            Set(Status with { State = UpdateState.Available, Percent = 0 });
+            Set(Status with { State = UpdateState.UpdateAvailable, Percent = 0 });
         }
         catch (Exception ex)
         {
@@ -437,7 +437,7 @@ public sealed class UpdateService : IDisposable
         if (!HashMatches(path, release.Sha256))
         {
             TryDelete(path);
-            Set(Status with { State = UpdateState.Available, Percent = 0 });
+            Set(Status with { State = UpdateState.UpdateAvailable, Percent = 0 });
             return "The downloaded update did not match its checksum, so it was thrown away.";
         }
 
