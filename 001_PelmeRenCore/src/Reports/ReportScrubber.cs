@@ -15,10 +15,11 @@ public static class ReportScrubber
     public static string Scrub(string? text, int maxLength)
     {
         if (string.IsNullOrEmpty(text)) return "";
-        // E-mail addresses go first, so a name inside one does not break its shape.
+        // E-mail addresses go first, so a name inside one does not break its shape; the machine's
+        // name goes before the user's, since it often holds the user's name.
         var scrubbed = Email.Replace(text, "<email>");
-        scrubbed = Replace(scrubbed, Environment.UserName, "<user>");
         scrubbed = Replace(scrubbed, Environment.MachineName, "<machine>");
+        scrubbed = Replace(scrubbed, Environment.UserName, "<user>");
         return scrubbed.Length > maxLength ? scrubbed[..maxLength] : scrubbed;
     }
 
