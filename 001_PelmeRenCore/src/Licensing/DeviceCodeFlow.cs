@@ -41,10 +41,10 @@ public sealed class LicenseApiClient : ILicenseApi, IDisposable
     private readonly bool _ownsClient;
 
     /// <summary>The licence API base URL.</summary>
-    public static string DefaultApiUrl => "https://api.vendor.example";
+    public static string DefaultApiUrl => BuildEnvironment.ApiUrl;
 
     /// <summary>The product site URL.</summary>
-    public static string SiteUrl => "https://www.vendor.example";
+    public static string SiteUrl => BuildEnvironment.SiteUrl;
 
     public LicenseApiClient(HttpClient? http = null, string? baseUrl = null)
     {
