@@ -129,11 +129,22 @@ public static class MediaTypeAttributeKeys
     public static readonly Guid MpegSequenceHeader = new("3c036de7-3ad0-4c9e-9216-ee6d6ac21cb3");
     public static readonly Guid MinimumDisplayAperture = new("d7388766-18fe-48c6-a177-ee894867c8c4");
     public static readonly Guid DefaultStride = new("644b4e48-1e02-4516-b0eb-c01ca9d49ac6");
+    public static readonly Guid AudioNumChannels = new("37e48bf5-645e-4c5b-89de-ada9e29b696a");
+    public static readonly Guid AudioSamplesPerSecond = new("5faeeae7-0290-4c31-9e8a-c534f68d9dba");
+    public static readonly Guid AudioAvgBytesPerSecond = new("1aab75c8-cfef-451c-ab95-ac034b8e1731");
+    public static readonly Guid AudioBlockAlignment = new("322de230-9eeb-43bd-ab7a-ff412251541d");
+    public static readonly Guid AudioBitsPerSample = new("f2deb57f-40fa-4764-aa33-ed4f2d1ff669");
 }
 
 public static class MediaTypeGuids
 {
     public static readonly Guid Video = new("73646976-0000-0010-8000-00aa00389b71");
+    public static readonly Guid Audio = new("73647561-0000-0010-8000-00aa00389b71");
+}
+
+public static class AudioFormatGuids
+{
+    public static readonly Guid Pcm = new("00000001-0000-0010-8000-00aa00389b71");
 }
 
 public static class VideoFormatGuids

@@ -50,6 +50,56 @@ public sealed class AacLcEncoder : IDisposable
         Channels = channels;
     }
 
+    /// <summary>Creates the encoder for interleaved 16-bit PCM at one of the supported sample rates;
+    /// the bitrate is matched to the nearest byte budget the transform accepts.</summary>
+    public static AacLcEncoder Create(int sampleRate, int channels, int bitrate)
+    {
+        // The position in SampleRates is the MPEG-4 sampling-frequency index.
+        var frequencyIndex = Array.IndexOf(SampleRates, sampleRate);
+        if (frequencyIndex < 0)
+            throw new ArgumentOutOfRangeException(nameof(sampleRate), sampleRate, "AAC-LC does not support this sample rate.");
+        var bytesPerSecond = SupportedBytesPerSecond.MinBy(b => Math.Abs(b - bitrate / 8));
+
+        var mft = MediaFoundationHost.CreateTransform(AacEncoderClsid);
+        try
+        {
+            // The output type is set before the input type, as the transform requires.
+            using (var output = MediaFactory.MFCreateMediaType())
+            {
+                output.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Audio);
+                output.Set(MediaTypeAttributeKeys.Subtype, AacSubtype);
+                output.Set(MediaTypeAttributeKeys.AudioBitsPerSample, 16u);
+                output.Set(MediaTypeAttributeKeys.AudioSamplesPerSecond, (uint)sampleRate);
+                output.Set(MediaTypeAttributeKeys.AudioNumChannels, (uint)channels);
+                output.Set(MediaTypeAttributeKeys.AudioAvgBytesPerSecond, (uint)bytesPerSecond);
+                mft.SetOutputType(0, output, 0);
+            }
+            using (var input = MediaFactory.MFCreateMediaType())
+            {
+                input.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Audio);
+                input.Set(MediaTypeAttributeKeys.Subtype, AudioFormatGuids.Pcm);
+                input.Set(MediaTypeAttributeKeys.AudioBitsPerSample, 16u);
+                input.Set(MediaTypeAttributeKeys.AudioSamplesPerSecond, (uint)sampleRate);
+                input.Set(MediaTypeAttributeKeys.AudioNumChannels, (uint)channels);
+                input.Set(MediaTypeAttributeKeys.AudioBlockAlignment, (uint)(channels * 2));
+                input.Set(MediaTypeAttributeKeys.AudioAvgBytesPerSecond, (uint)(sampleRate * channels * 2));
+                mft.SetInputType(0, input, 0);
+            }
+            mft.ProcessMessage(TMessageType.NotifyBeginStreaming, UIntPtr.Zero);
+            mft.ProcessMessage(TMessageType.NotifyStartOfStream, UIntPtr.Zero);
+        }
+        catch
+        {
+            mft.Dispose();
+            throw;
+        }
+
+        // AudioSpecificConfig: object type 2 (AAC-LC) in 5 bits, the frequency index in 4, the
+        // channel count in 4, then three zero bits.
+        var asc = new[] { (byte)((2 << 3) | (frequencyIndex >> 1)), (byte)(((frequencyIndex & 1) << 7) | (channels << 3)) };
+        return new AacLcEncoder(mft, asc, sampleRate, channels);
+    }
+
     /// <summary>The two-byte AudioSpecificConfig that the Windows decoder consumes as MF_MT_USER_DATA.</summary>
     public byte[] AudioSpecificConfig { get; }
     /// <summary>Samples per channel per AAC-LC access unit (1024).</summary>

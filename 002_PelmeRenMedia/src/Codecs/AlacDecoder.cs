@@ -279,15 +279,15 @@ namespace PelmeRen.Media.Codecs
         }
 
         /// <summary>
-        /// Reads up to 16 bits MSB-first from a 24-bit window. Within the last 3 bytes it returns 0
-        /// and does not advance, so truncated input decodes as zeros.
+        /// Reads up to 16 bits MSB-first from a 24-bit window. Window bytes past the end read as
+        /// zeros, so a frame's last bits are read; past the end it returns 0 and does not advance.
         /// </summary>
         private int ReadBits16(int bits)
         {
-            if (_ibIdx + 2 >= _inputBuffer.Length) return 0;
+            if (_ibIdx >= _inputBuffer.Length) return 0;
             int b0 = _inputBuffer[_ibIdx] & 0xFF;
-            int b1 = _inputBuffer[_ibIdx + 1] & 0xFF;
-            int b2 = _inputBuffer[_ibIdx + 2] & 0xFF;
+            int b1 = _ibIdx + 1 < _inputBuffer.Length ? _inputBuffer[_ibIdx + 1] & 0xFF : 0;
+            int b2 = _ibIdx + 2 < _inputBuffer.Length ? _inputBuffer[_ibIdx + 2] & 0xFF : 0;
             int result = (((b0 << 16) | (b1 << 8) | b2) << _bitAccumulator & 0x00FFFFFF) >> (24 - bits);
             int accumulated = _bitAccumulator + bits;
             _ibIdx += accumulated >> 3;
