@@ -57,6 +57,22 @@ public class MediaTests
     }
 
     [Fact]
+    public async Task DecoderThatCannotStartIsRetriedPerPacketAndTelemetryStillFlows()
+    {
+        using var engine = new H264DecoderEngine();
+        var log = new List<string>();
+        var metrics = new List<PelmeRen.Core.Models.SessionMetrics>();
+        engine.LogMessage += log.Add;
+        engine.TelemetryUpdated += metrics.Add;
+        engine.ProcessNalUnit(new byte[] { 0, 0, 0, 1, 0x65, 0x88 }, 0, true);
+        await Task.Delay(1100);
+        engine.ProcessNalUnit(new byte[] { 0, 0, 0, 1, 0x41, 0x9A }, 33, false);
+        Assert.Equal(2, log.Count(l => l.StartsWith("[H264Decoder] Failed to initialize the Windows H.264 decoder")));
+        var second = Assert.Single(metrics);
+        Assert.Equal((2L, 1920, "H.264 (Windows)"), (second.FramesReceived, second.Width, second.Codec));
+    }
+
+    [Fact]
     public unsafe void PictureThroughNv12AndBackStaysWithinRounding()
     {
         const int width = 8, height = 4;
