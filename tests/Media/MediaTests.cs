@@ -12,6 +12,7 @@ public class MediaTests
     [Theory]
     [InlineData("stereo")] // compressed, carrying its own sample count
     [InlineData("noise")] // noise does not compress, so the frame is verbatim
+    [InlineData("loud")] // loud enough that the Rice parameter reaches its cap
     public void AlacFrameDecodesToThePcmItWasMadeFrom(string name)
     {
         var pcm = Data(name + ".pcm");

@@ -350,10 +350,11 @@ namespace PelmeRen.Media.Codecs
             while (outputCount < outputSize)
             {
                 // Adaptive Rice parameter, derived from the bit length of the running history and
-                // capped through the k-modifier.
+                // capped at the k-modifier.
                 int k = BitOperations.LeadingZeroCount((uint)((history >> 9) + 3));
                 k = 31 - riceKModifier - k;
                 if (k < 0) k += riceKModifier;
+                else k = riceKModifier;
 
                 int decodedValue = EntropyDecodeValue(readSampleSize, k, -1) + signModifier;
                 // Zigzag decoding of the sign: 0→0, 1→-1, 2→1, 3→-2.
