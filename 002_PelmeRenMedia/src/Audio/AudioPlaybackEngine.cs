@@ -89,6 +89,8 @@ namespace PelmeRen.Media.Audio
             {
                 if (_isPlaying) return;
 
+                MMDevice? targetDevice = null;
+                WasapiOut? output = null;
                 try
                 {
                     // The provider holds at most 2 seconds; with overflow discarding on,
@@ -98,8 +100,6 @@ namespace PelmeRen.Media.Audio
                         DiscardOnBufferOverflow = true // Discard old samples if buffer is full to prevent accumulating latency
                     };
 
-                    MMDevice? targetDevice = null;
-                    WasapiOut output;
                     // Any lookup failure leaves targetDevice null, so an unknown or unplugged ID
                     // quietly falls back to the default endpoint.
                     if (!string.IsNullOrEmpty(TargetDeviceId))
@@ -137,6 +137,10 @@ namespace PelmeRen.Media.Audio
                 }
                 catch (Exception ex)
                 {
+                    // The output and device that failed to start are released.
+                    output?.Dispose();
+                    targetDevice?.Dispose();
+                    _outputDevice = null;
                     LogMessage?.Invoke($"[AudioPlayback] Failed to start audio playback: {ex.Message}");
                 }
             }
@@ -147,17 +151,18 @@ namespace PelmeRen.Media.Audio
         /// </summary>
         public void PlayPcm(byte[] pcmData, int offset, int count)
         {
-            // Reads _isPlaying and _waveProvider without the lock, so a concurrent Stop can null
-            // the provider between this check and the calls below.
-            if (!_isPlaying || _waveProvider == null || count <= 0) return;
+            // Reads _waveProvider once without the lock; a concurrent Stop clears and drops it,
+            // so samples added to the old provider are never played.
+            var provider = _waveProvider;
+            if (!_isPlaying || provider == null || count <= 0) return;
 
             // If CPU scheduling delay causes buffer to grow too large (> 400ms), clear it to restore real-time sync instantly
-            if (_waveProvider.BufferedDuration > TimeSpan.FromMilliseconds(400))
+            if (provider.BufferedDuration > TimeSpan.FromMilliseconds(400))
             {
-                _waveProvider.ClearBuffer();
+                provider.ClearBuffer();
             }
 
-            _waveProvider.AddSamples(pcmData, offset, count);
+            provider.AddSamples(pcmData, offset, count);
         }
 
         /// <summary>

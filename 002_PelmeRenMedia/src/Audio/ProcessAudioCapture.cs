@@ -24,6 +24,7 @@ namespace PelmeRen.Media.Audio
         private AudioClient? _client;
         private CancellationTokenSource? _stop;
         private Task? _loop;
+        private AutoResetEvent? _ready;
 
         /// <summary>Raw PCM16 stereo frames of the captured process's audio.</summary>
         public event Action<byte[]>? PcmAvailable;
@@ -33,6 +34,10 @@ namespace PelmeRen.Media.Audio
         public async Task<bool> StartAsync(uint processId)
         {
             if (IsRunning) return true;
+            // IsRunning is set before the activation is awaited, so a second StartAsync during
+            // startup returns early. A client left by a loop that ended on a failure is released.
+            Dispose();
+            IsRunning = true;
             try
             {
                 _client = await AudioClient.ActivateProcessLoopbackAsync(
@@ -51,16 +56,13 @@ namespace PelmeRen.Media.Audio
 
                 // With EventCallback the engine signals this event whenever a packet is ready; the
                 // read loop blocks on it instead of polling.
-                var ready = new AutoResetEvent(false);
+                var ready = _ready = new AutoResetEvent(false);
                 _client.SetEventHandle(ready.SafeWaitHandle.DangerousGetHandle());
                 var capture = _client.AudioCaptureClient;
                 _client.Start();
 
                 _stop = new CancellationTokenSource();
                 var token = _stop.Token;
-                IsRunning = true;
-                // IsRunning is set before the loop starts so a second StartAsync during startup
-                // returns early.
                 _loop = Task.Run(() => ReadLoop(capture, ready, token), token);
                 LogMessage?.Invoke("[AudioCapture] Capturing PelmeRen's own sound output");
                 return true;
@@ -101,7 +103,10 @@ namespace PelmeRen.Media.Audio
                 catch (Exception ex)
                 {
                     if (!token.IsCancellationRequested)
+                    {
                         LogMessage?.Invoke($"[AudioCapture] Capture stopped: {ex.Message}");
+                        IsRunning = false;
+                    }
                     break;
                 }
             }
@@ -117,6 +122,8 @@ namespace PelmeRen.Media.Audio
             try { _client?.Stop(); } catch { }
             try { _client?.Dispose(); } catch { }
             _client = null;
+            _ready?.Dispose();
+            _ready = null;
             _stop?.Dispose();
             _stop = null;
             _loop = null;

@@ -111,6 +111,8 @@ public class H264DecoderEngine : IDisposable
 
         lock (_decoderLock)
         {
+            // Checked again under the lock, so a Dispose that ran since the check above is seen.
+            if (_isDisposed) return;
             if (_h264Decoder == null)
             {
                 InitDecoder();

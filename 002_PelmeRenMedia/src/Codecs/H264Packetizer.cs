@@ -27,10 +27,12 @@ public class H264Packetizer : IDisposable
     private int _width;
     private int _height;
     /// <summary>
-    /// Advances by whole milliseconds per picture, so the step truncates: at 30 fps it moves 33 per
-    /// picture, not 33.3.
+    /// Advances by whole milliseconds per picture; the remainder of 1000 / FrameRate is carried, so
+    /// at 30 fps it moves 33, 33, 34 and keeps in step with the clock.
     /// </summary>
     private ulong _pts;
+    private int _ptsRemainder;
+    private bool _disposed;
     private int _encodedBitrate;
     private int _encodedFrameRate;
     private int _frameIndex;
@@ -55,6 +57,7 @@ public class H264Packetizer : IDisposable
 
         lock (_lock)
         {
+            if (_disposed) return null;
             // The encoder works on even dimensions only.
             int w = (width / 2) * 2, h = (height / 2) * 2;
             // Any change of even size, bit rate or frame rate rebuilds the encoder from scratch,
@@ -84,8 +87,10 @@ public class H264Packetizer : IDisposable
                 _height = h;
             }
 
-            // Example: FrameRate 30 gives 1000 / 30 = 33 added per picture.
-            _pts += (ulong)(1000 / Math.Max(1, FrameRate));
+            // Example: FrameRate 30 adds 33 and carries 10, so every third picture adds 34.
+            _ptsRemainder += 1000;
+            _pts += (ulong)(_ptsRemainder / Math.Max(1, FrameRate));
+            _ptsRemainder %= Math.Max(1, FrameRate);
             // Counts from 1, so with FrameRate 30 pictures 1, 31, 61 and so on get a forced IDR;
             // with FrameRate 1 every index % 1 is 0 and none is forced here.
             _frameIndex++;
@@ -174,6 +179,7 @@ public class H264Packetizer : IDisposable
     {
         lock (_lock)
         {
+            _disposed = true;
             _encoder?.Dispose();
             _encoder = null;
         }

@@ -469,8 +469,13 @@ internal sealed class MfH264Encoder : IDisposable
             try
             {
                 if (result.Code == MediaFoundationHost.NeedMoreInput) return accumulated;
-                // Stream changes are passed over here without renegotiating the output type.
-                if (result.Code == MediaFoundationHost.StreamChange) continue;
+                // A stream change takes the encoder's first offered output type, then asks again.
+                if (result.Code == MediaFoundationHost.StreamChange)
+                {
+                    using var changed = mft.GetOutputAvailableType(0, 0);
+                    mft.SetOutputType(0, changed, 0);
+                    continue;
+                }
                 if (result.Failure)
                     throw new InvalidOperationException($"The Windows H.264 encoder failed (0x{result.Code:X8}).");
                 if (sample == null) continue;
@@ -533,6 +538,8 @@ internal sealed class MfH264Encoder : IDisposable
         if (mft is null) return;
         try { mft.ProcessMessage(TMessageType.NotifyEndOfStream, 0); } catch { }
         try { mft.ProcessMessage(TMessageType.CommandFlush, 0); } catch { }
+        if (_codec != null) Marshal.ReleaseComObject(_codec);
+        _codec = null;
         mft.Dispose();
     }
 }

@@ -32,16 +32,16 @@ internal static class Nv12Converter
             Parallel.For(0, height, y =>
             {
                 byte* yRow = luma + (long)(cropY + y) * stride + cropX;
-                // Chroma rows cover two luma rows, and cropX is rounded down to an even byte so U
-                // stays before V.
-                byte* cRow = chroma + (long)((cropY + y) >> 1) * stride + (cropX & ~1);
+                // Chroma rows cover two luma rows; each pixel takes the U/V pair of its own column,
+                // cropX + x rounded down to an even byte so U stays before V.
+                byte* cRow = chroma + (long)((cropY + y) >> 1) * stride;
                 byte* out_ = dst + (long)y * width * 4;
 
                 for (int x = 0; x < width; x++)
                 {
                     int l = (yRow[x] - 16) * 298;
-                    int u = cRow[x & ~1] - 128;
-                    int v = cRow[(x & ~1) + 1] - 128;
+                    int u = cRow[(cropX + x) & ~1] - 128;
+                    int v = cRow[((cropX + x) & ~1) + 1] - 128;
 
                     int red = (l + rv * v + 128) >> 8;
                     int green = (l - gu * u - gv * v + 128) >> 8;
