@@ -134,7 +134,7 @@ public sealed class AacLcEncoder : IDisposable
         _time += duration;
         // The encoder refuses input while output is pending — collect it, then retry.
         try { _mft.ProcessInput(0, sample, 0); }
-        catch (SharpGen.Runtime.SharpGenException e) when ((uint)e.ResultCode.Code == 0xC00D36B5)
+        catch (SharpGen.Runtime.SharpGenException e) when (e.ResultCode.Code == MediaFoundationHost.NotAccepting)
         {
             // Pending output is moved into the queue first, so the retry can be accepted. A second
             // refusal is not caught and propagates.
@@ -188,7 +188,7 @@ public sealed class AacLcEncoder : IDisposable
             try
             {
                 // Needing more input is the normal end of a pull, not an error.
-                if (result.Code == unchecked((int)0xC00D6D72)) break;     // MF_E_TRANSFORM_NEED_MORE_INPUT
+                if (result.Code == MediaFoundationHost.NeedMoreInput) break;
                 if (result.Failure)
                     throw new InvalidOperationException($"The Windows AAC encoder failed (0x{result.Code:X8}).");
                 // A successful call with no sample is still pulled again, until the encoder asks

@@ -92,10 +92,10 @@ namespace PelmeRen.Media.Codecs
 
             // Element type, 3 bits: 0 means a single channel, 1 means a channel pair. Any other
             // type yields 0.
-            int channels = ReadBits(3);
+            int elementType = ReadBits(3);
             int actualSamplesPerFrame = _maxSamplesPerFrame;
 
-            if (channels == 0)
+            if (elementType == 0)
             {
                 ReadBits(4); ReadBits(12);
                 int hasSize = ReadBits(1);
@@ -163,7 +163,7 @@ namespace PelmeRen.Media.Codecs
                 }
                 return outOffset;
             }
-            else if (channels == 1)
+            else if (elementType == 1)
             {
                 ReadBits(4); ReadBits(12);
                 int hasSize = ReadBits(1);

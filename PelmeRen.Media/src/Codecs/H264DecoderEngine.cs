@@ -92,7 +92,7 @@ public class H264DecoderEngine : IDisposable
             // Rates are over the actual elapsed window. Example: 60 packets in 1000 ms gives 60
             // fps, and 1,250,000 bytes gives 10 Mbps.
             _currentFps = (_secondFrameCount * 1000.0) / _bitrateStopwatch.ElapsedMilliseconds;
-            _currentBitrateMbps = (_secondBytes * 8.0) / (_bitrateStopwatch.ElapsedMilliseconds * 1000.0) / 1.0;
+            _currentBitrateMbps = (_secondBytes * 8.0) / (_bitrateStopwatch.ElapsedMilliseconds * 1000.0);
             _secondFrameCount = 0;
             _secondBytes = 0;
             _bitrateStopwatch.Restart();
