@@ -221,7 +221,7 @@ public sealed class LicenseApiClient : ILicenseApi, IDisposable
             }
 
             var code = (int)response.StatusCode;
-            // Server faults and 429 are reported as Unreachable rather than Rejected, so a caller
+            // Server faults and 429 are reported as Unreachable rather than Refused, so a caller
             // can treat them as transient.
             if (code >= 500 || response.StatusCode == System.Net.HttpStatusCode.TooManyRequests)
                 return new LicenseApiResult(LicenseApiOutcome.Unreachable, ErrorCode: code.ToString());

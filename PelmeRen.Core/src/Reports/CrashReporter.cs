@@ -1,4 +1,5 @@
 using System.Text.Json;
+using PelmeRen.Core.Licensing;
 using PelmeRen.Core.Utils;
 
 namespace PelmeRen.Core.Reports;
@@ -91,7 +92,7 @@ public sealed class CrashReporter
 
             var body = new
             {
-                v = true, appVersion = _appVersion, build = "prod",
+                v = true, appVersion = _appVersion, build = BuildEnvironment.Name,
                 os = ReportScrubber.Scrub(System.Runtime.InteropServices.RuntimeInformation.OSDescription, 120),
                 runtime = Environment.Version.ToString(),
                 exClass = ReportScrubber.Scrub(exClass, 200),

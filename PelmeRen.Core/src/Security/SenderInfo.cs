@@ -3,6 +3,6 @@ using PelmeRen.Core.Models;
 namespace PelmeRen.Core.Security;
 
 /// <summary>
-/// Avsändare som identifierats, med id, namn, adress och protokoll.
+/// A sender that has been identified, with its id, name, address and protocol.
 /// </summary>
 public sealed record SenderInfo(string Id, string Name, string Address, CastProtocolType Protocol);

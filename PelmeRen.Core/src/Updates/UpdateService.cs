@@ -19,7 +19,7 @@ namespace PelmeRen.Core.Updates;
 /// An update that cannot be used is thrown away, so a bad download never replaces the
 /// running install:
 ///  - the file must match the SHA-256 the update server recorded for it;
-///  - when release keys are embedded, that SHA-256 must also carry a detached Ed25519
+///  - when release keys are embedded, that SHA-256 must also carry a detached ECDSA P-256
 ///    signature made by one of them (the latest.json served over HTTPS is in the server's
 ///    hands, so the hash alone proves only transport integrity).
 /// A device that predates release signing has no embedded keys and simply relies on HTTPS
@@ -132,7 +132,7 @@ public sealed class UpdateService : IDisposable
                 var found = await FetchAsync(c, ct);
                 // The higher version wins when both channels answer; a stable build newer than the
                 // latest beta is taken over it.
-                if (found != null && (release == null || UpdateService.CompareVersions(found.Version, release.Version) > 0))
+                if (found != null && (release == null || CompareVersions(found.Version, release.Version) > 0))
                 {
                     release = found;
                 }
